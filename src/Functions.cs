@@ -368,12 +368,13 @@ namespace Timecard_Converter
 
                     // The workbook is closed without saving before its COM object is released.
                     // Quit and the final release let the Excel process end.
-                    if (excelWorksheet != null)
+                    if (excelWorksheet != null && System.Runtime.InteropServices.Marshal.IsComObject(excelWorksheet))
                         System.Runtime.InteropServices.Marshal.ReleaseComObject(excelWorksheet);
-                    if (excelWorkbook != null)
+                    if (excelWorkbook != null && System.Runtime.InteropServices.Marshal.IsComObject(excelWorkbook))
                         System.Runtime.InteropServices.Marshal.ReleaseComObject(excelWorkbook);
                     excelApp.Quit();
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(excelApp);
+                    if (System.Runtime.InteropServices.Marshal.IsComObject(excelApp))
+                        System.Runtime.InteropServices.Marshal.ReleaseComObject(excelApp);
                 }           // end: finally
             }           
         }
