@@ -34,9 +34,13 @@ namespace Microsoft.Office.Interop.Excel
                         var row = new object[reader.FieldCount];
                         for (int column = 0; column < row.Length; column++)
                         {
-                            // Value2 gives a date or time as its day number.
+                            // Value2 gives a date or time as its day number. ExcelDataReader moves
+                            // the days before March 1900 one on, past Excel's 29 February 1900, so
+                            // a time alone (day 0) is taken back.
                             object value = reader.GetValue(column);
-                            row[column] = value is DateTime date ? date.ToOADate() : value;
+                            if (value is DateTime date)
+                                value = date.ToOADate() < 61 ? date.ToOADate() - 1 : date.ToOADate();
+                            row[column] = value;
                         }
                         rows.Add(row);
                     }
