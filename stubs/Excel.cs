@@ -39,7 +39,10 @@ namespace Microsoft.Office.Interop.Excel
                             // a time alone (day 0) is taken back.
                             object value = reader.GetValue(column);
                             if (value is DateTime date)
-                                value = date.ToOADate() < 61 ? date.ToOADate() - 1 : date.ToOADate();
+                            {
+                                double day = date.ToOADate();
+                                value = day < 61 ? day - 1 : day;
+                            }
                             row[column] = value;
                         }
                         rows.Add(row);
