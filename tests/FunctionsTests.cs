@@ -2,12 +2,12 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Threading;
-using Timecard_Converter;
 using Xunit;
 
 namespace Timecard_Converter.Tests
 {
-    // One class, so that no two tests share the working directory, where the settings file lives.
+    // One class, so that xunit runs these tests one at a time: each sets the process's working
+    // directory, where the settings file lives.
     public class FunctionsTests
     {
         private const string Header = "!PUNCH,EmployeeId,FullName,PunchType,Timestamp,TrackingLevel.Department,TrackingLevel.Job Title,PayRate";
