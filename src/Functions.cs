@@ -148,8 +148,8 @@ namespace Timecard_Converter
                 DateTime previousDate = DateTime.MinValue;    // copied from currentDate as punches are done...
                 string timecardTrackingItem = "";
 
-                // Any failure is only written to the console. Rows already written stay in the
-                // CSV, and the method returns normally.
+                // Any failure is written to the console and thrown on to the caller. Rows already
+                // written stay in the CSV.
                 try
                 {
                     // Open the Excel document
@@ -359,6 +359,7 @@ namespace Timecard_Converter
                 catch (Exception ex)
                 {
                     Console.WriteLine("Error: " + ex.Message);
+                    throw;
                 }
                 finally
                 {
@@ -448,18 +449,18 @@ namespace Timecard_Converter
         }
 
         /// <summary>
-        /// An empty cell gives two empty strings. Callers pass the text of the employee-name
-        /// column.
+        /// An empty or blank cell gives two empty strings; a cell with no '-' gives its text as the
+        /// ID and an empty name. Callers pass the text of the employee-name column.
         /// </summary>
         private static (string employeeId, string fullName) SetEmployee(string employeeCell)
         {
-            if (employeeCell.Length > 0)
+            if (!String.IsNullOrEmpty(employeeCell))
             {
                 // The split happens at the first '-' only, so hyphens inside the name are kept.
                 // Example: "1042 - Ann Lee-Ross" gives ("1042", "Ann Lee-Ross").
                 string[] parts = employeeCell.Split(new[] { '-' }, 2);
                 string emp = parts[0].Trim();
-                string name = parts[1].Trim();
+                string name = parts.Length > 1 ? parts[1].Trim() : String.Empty;
 
                 return (emp, name);
             }

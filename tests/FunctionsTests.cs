@@ -44,6 +44,8 @@ namespace Timecard_Converter.Tests
                 "PUNCH,1042,\"Ann Lee-Ross\",AUTO,3/3/2024 6:00:00 AM,Shipping,Picker,",
                 "PUNCH,2001,\"Bob Smith\",AUTO,3/1/2024 9:00:00 AM,Shipping,Picker,",
                 "PUNCH,2001,\"Bob Smith\",AUTO,3/1/2024 5:00:00 PM,Shipping,Picker,",
+                "PUNCH,,\"\",AUTO,3/4/2024 9:00:00 AM,Shipping,Picker,",
+                "PUNCH,3003 Carl Jones,\"\",AUTO,3/4/2024 10:00:00 AM,Shipping,Picker,",
             }, ReadCsv());
             Functions.ReadConfigFile(out string filePath, out _, out _, out string departmentName, out _);
             Assert.Equal(Path.Combine(folder, "timecard.xlsx"), filePath);
@@ -78,14 +80,14 @@ namespace Timecard_Converter.Tests
         }
 
         [Fact]
-        public void MissingWorkbookLeavesTheHeaderAndPrintsTheError()
+        public void MissingWorkbookLeavesTheHeaderPrintsTheErrorAndThrowsIt()
         {
             var output = new StringWriter();
             TextWriter console = Console.Out;
             Console.SetOut(output);
             try
             {
-                Functions.ProcessDocument(Path.Combine(folder, "missing.xlsx"));
+                Assert.Throws<FileNotFoundException>(() => Functions.ProcessDocument(Path.Combine(folder, "missing.xlsx")));
             }
             finally
             {
