@@ -390,13 +390,13 @@ namespace Timecard_Converter
                 // The timestamp uses the current culture's default format. Only the name is
                 // quoted, so a comma in the ID, department or job would shift the columns. The
                 // trailing comma leaves PayRate empty.
-                writer.WriteLine($"PUNCH{","}{employeeId}{","}\"{fullName}\"{","}AUTO{","}{timeStamp}{","}{departmentName.Trim()}{","}{jobName.Trim()}{","}");
+                writer.WriteLine($"PUNCH,{employeeId},\"{fullName}\",AUTO,{timeStamp},{departmentName.Trim()},{jobName.Trim()},");
             }
             else
             {
                 // This has one more field, the tracking item, placed before the empty PayRate. It
                 // must match the extra header column.
-                writer.WriteLine($"PUNCH{","}{employeeId}{","}\"{fullName}\"{","}AUTO{","}{timeStamp}{","}{departmentName.Trim()}{","}{jobName.Trim()}{","}{trackingItem}{","}");
+                writer.WriteLine($"PUNCH,{employeeId},\"{fullName}\",AUTO,{timeStamp},{departmentName.Trim()},{jobName.Trim()},{trackingItem},");
                 //                 !PUNCH  , EmployeeId   , "FullName"    ,  PunchType , Timestamp          ,                TrackingLevel.Department  , TrackingLevel.Job Title , TrackingLevel, PayRate
             }
 
@@ -473,13 +473,13 @@ namespace Timecard_Converter
             {
                 // The column count and order must match WriteDataLine for the same includeTracking
                 // value.
-                writer.WriteLine($"!PUNCH{","}EmployeeId{","}FullName{","}PunchType{","}Timestamp{","}TrackingLevel.Department{","}TrackingLevel.Job Title{","}PayRate");
+                writer.WriteLine("!PUNCH,EmployeeId,FullName,PunchType,Timestamp,TrackingLevel.Department,TrackingLevel.Job Title,PayRate");
             }
             else
             {
                 // The tracking column name carries the level number, e.g. level 2 gives
                 // "TrackingLevel2".
-                writer.WriteLine($"!PUNCH{","}EmployeeId{","}FullName{","}PunchType{","}Timestamp{","}TrackingLevel.Department{","}TrackingLevel.Job Title{","}TrackingLevel{trackingLevel}{","}PayRate");
+                writer.WriteLine($"!PUNCH,EmployeeId,FullName,PunchType,Timestamp,TrackingLevel.Department,TrackingLevel.Job Title,TrackingLevel{trackingLevel},PayRate");
             }            
         }
 
