@@ -189,8 +189,8 @@ namespace Timecard_Converter
                                 // Row is an employee name
                                 var cellEmployee = range.Cells[i, EmployeeNameCell].Value2?.ToString();
                                 var employee = SetEmployee(cellEmployee);
-                                employeeId = employee.Item1;
-                                fullName = employee.Item2;
+                                employeeId = employee.employeeId;
+                                fullName = employee.fullName;
 
                                 // reset state variables for this employee...
                                 lastDate = DateTime.MinValue;
@@ -420,7 +420,7 @@ namespace Timecard_Converter
 
             // Matches three dots, the single ellipsis character, or U+0085, which some code pages
             // map the ellipsis byte to.
-            if (input == "..." || input == '…'.ToString() || input == '\u0085'.ToString())       // currently there is no junky data in the file, but here's another test point.
+            if (input == "..." || input == "…" || input == "\u0085")       // currently there is no junky data in the file, but here's another test point.
             {
                 previousDate = lastDate;
                 return true;
@@ -464,7 +464,7 @@ namespace Timecard_Converter
 
                 return (emp, name);
             }
-            else return ("".ToString(), "".ToString());
+            else return (String.Empty, String.Empty);
         }
 
         private static void WriteHeader(StreamWriter writer, bool includeTracking, int trackingLevel )
