@@ -410,19 +410,19 @@ namespace Timecard_Converter
         }
 
         /// <summary>
-        /// Returns true only for the three ellipsis forms. In that case the out value becomes the
-        /// second argument, which the caller passes as savedDate, the last real date. Otherwise the
-        /// out value is the third argument, so the caller's lastDate stays as it was.
+        /// Returns true only for the three ellipsis forms. In that case the out value becomes
+        /// savedDate, the last real date. Otherwise the out value is lastDate, so the caller's
+        /// lastDate stays as it was.
         /// </summary>
-        private static bool IsRepeat(string input, DateTime lastDate, DateTime currentDate, out DateTime previousDate)
+        private static bool IsRepeat(string input, DateTime savedDate, DateTime lastDate, out DateTime rowDate)
         {
-            previousDate = currentDate;
+            rowDate = lastDate;
 
             // Matches three dots, the single ellipsis character, or U+0085, which some code pages
             // map the ellipsis byte to.
             if (input == "..." || input == "…" || input == "\u0085")       // currently there is no junky data in the file, but here's another test point.
             {
-                previousDate = lastDate;
+                rowDate = savedDate;
                 return true;
             }
             else return false;
