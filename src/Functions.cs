@@ -160,10 +160,10 @@ namespace Timecard_Converter
                     // Access a range of cells...
                     Excel.Range range = excelWorksheet.UsedRange;
 
-                    string employeeName = range.Cells[1, 1].Value2?.ToString();
+                    string reportTitle = range.Cells[1, 1].Value2?.ToString();
                     string dataDate = range.Cells[2, 2].Value2?.ToString();
 
-                    Console.WriteLine("A1: " + employeeName);
+                    Console.WriteLine("A1: " + reportTitle);
                     Console.WriteLine("B2: " + dataDate);
 
                     int rowCount = range.Rows.Count;
@@ -216,13 +216,13 @@ namespace Timecard_Converter
                                 {
                                     // Kept so that later ellipsis rows can reuse this date.
                                     savedDate = lastDate;
-                                    DateTime dummyDate = DateTime.MinValue;
+                                    DateTime clockTime = DateTime.MinValue;
 
                                     // Get the clock-in date...
-                                    if (IsTime(range.Cells[i, Functions.ClockInCell].Value2?.ToString(), out dummyDate))
+                                    if (IsTime(range.Cells[i, Functions.ClockInCell].Value2?.ToString(), out clockTime))
                                     {
                                         // clock in..
-                                        currentDate = lastDate.Add(dummyDate.TimeOfDay);
+                                        currentDate = lastDate.Add(clockTime.TimeOfDay);
                                         // Each punch is placed on the row's date, then moved one
                                         // day forward if it would fall before the punch just
                                         // written. Example: in 22:00 on 3/1, out 06:00 becomes 3/2
@@ -239,10 +239,10 @@ namespace Timecard_Converter
                                     }
 
                                     //... function for adding time
-                                    if (IsTime(range.Cells[i, Functions.LunchLeaveCell].Value2?.ToString(), out dummyDate))
+                                    if (IsTime(range.Cells[i, Functions.LunchLeaveCell].Value2?.ToString(), out clockTime))
                                     {
                                         // lunch leave
-                                        currentDate = lastDate.Add(dummyDate.TimeOfDay);
+                                        currentDate = lastDate.Add(clockTime.TimeOfDay);
                                         if (currentDate < previousDate)      // punch out time was less than punch in time - we went across midnight.
                                             currentDate = currentDate.AddDays(1);
                                         // here: write lunch-leave entry
@@ -253,10 +253,10 @@ namespace Timecard_Converter
                                     }
 
                                     //... function for adding time
-                                    if (IsTime(range.Cells[i, Functions.LunchReturnCell].Value2?.ToString(), out dummyDate))
+                                    if (IsTime(range.Cells[i, Functions.LunchReturnCell].Value2?.ToString(), out clockTime))
                                     {
                                         // lunch return
-                                        currentDate = lastDate.Add(dummyDate.TimeOfDay);
+                                        currentDate = lastDate.Add(clockTime.TimeOfDay);
                                         if (currentDate < previousDate)      // punch out time was less than punch in time - we went across midnight.
                                             currentDate = currentDate.AddDays(1);
                                         // here: write lunch-return entry
@@ -267,10 +267,10 @@ namespace Timecard_Converter
                                     }
 
                                     //... function for adding time
-                                    if (IsTime(range.Cells[i, Functions.ClockOutCell].Value2?.ToString(), out dummyDate))
+                                    if (IsTime(range.Cells[i, Functions.ClockOutCell].Value2?.ToString(), out clockTime))
                                     {
                                         // clock out
-                                        currentDate = lastDate.Add(dummyDate.TimeOfDay);
+                                        currentDate = lastDate.Add(clockTime.TimeOfDay);
                                         if (currentDate < previousDate)      // punch out time was less than punch in time - we went across midnight.
                                             currentDate = currentDate.AddDays(1);
                                         // here: write clock-out entry
@@ -285,7 +285,7 @@ namespace Timecard_Converter
                                     // is this a repeat?
                                     if (IsRepeat(cellContent, savedDate, lastDate, out lastDate))
                                     {
-                                        DateTime dummyDate = DateTime.MinValue;
+                                        DateTime clockTime = DateTime.MinValue;
                                         // Repeat rows compare against timeStamp, the clock-in of
                                         // the most recent dated row, rather than the previous
                                         // row's last punch. Midnight rollover on a repeat row is
@@ -295,10 +295,10 @@ namespace Timecard_Converter
                                         // to the next day.
                                         previousDate = timeStamp;
                                         // Get the clock-in date...
-                                        if (IsTime(range.Cells[i, Functions.ClockInCell].Value2?.ToString(), out dummyDate))
+                                        if (IsTime(range.Cells[i, Functions.ClockInCell].Value2?.ToString(), out clockTime))
                                         {
                                             // clock in..
-                                            currentDate = lastDate.Add(dummyDate.TimeOfDay);
+                                            currentDate = lastDate.Add(clockTime.TimeOfDay);
                                             if (currentDate < previousDate)      // punch out time was less than punch in time - we went across midnight.
                                                 currentDate = currentDate.AddDays(1);
                                             // here: write punch-in entry
@@ -309,10 +309,10 @@ namespace Timecard_Converter
                                         }
 
                                         //... function for adding time
-                                        if (IsTime(range.Cells[i, Functions.LunchLeaveCell].Value2?.ToString(), out dummyDate))
+                                        if (IsTime(range.Cells[i, Functions.LunchLeaveCell].Value2?.ToString(), out clockTime))
                                         {
                                             // lunch leave
-                                            currentDate = lastDate.Add(dummyDate.TimeOfDay);
+                                            currentDate = lastDate.Add(clockTime.TimeOfDay);
                                             if (currentDate < previousDate)      // punch out time was less than punch in time - we went across midnight.
                                                 currentDate = currentDate.AddDays(1);
                                             // here: write lunch-leave entry
@@ -323,10 +323,10 @@ namespace Timecard_Converter
                                         }
 
                                         //... function for adding time
-                                        if (IsTime(range.Cells[i, Functions.LunchReturnCell].Value2?.ToString(), out dummyDate))
+                                        if (IsTime(range.Cells[i, Functions.LunchReturnCell].Value2?.ToString(), out clockTime))
                                         {
                                             // lunch return
-                                            currentDate = lastDate.Add(dummyDate.TimeOfDay);
+                                            currentDate = lastDate.Add(clockTime.TimeOfDay);
                                             if (currentDate < previousDate)      // punch out time was less than punch in time - we went across midnight.
                                                 currentDate = currentDate.AddDays(1);
                                             // here: write lunch-return entry
@@ -337,10 +337,10 @@ namespace Timecard_Converter
                                         }
 
                                         //... function for adding time
-                                        if (IsTime(range.Cells[i, Functions.ClockOutCell].Value2?.ToString(), out dummyDate))
+                                        if (IsTime(range.Cells[i, Functions.ClockOutCell].Value2?.ToString(), out clockTime))
                                         {
                                             // clock out
-                                            currentDate = lastDate.Add(dummyDate.TimeOfDay);
+                                            currentDate = lastDate.Add(clockTime.TimeOfDay);
                                             if (currentDate < previousDate)      // punch out time was less than punch in time - we went across midnight.
                                                 currentDate = currentDate.AddDays(1);
                                             // here: write clock-out entry
