@@ -167,7 +167,6 @@ namespace Timecard_Converter
                     Console.WriteLine("B2: " + dataDate);
 
                     int rowCount = range.Rows.Count;
-                    int columnCount = range.Columns.Count;
 
                     // This reads the entire spreadsheet
                     for (int i = 1; i <= rowCount; i++)

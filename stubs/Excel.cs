@@ -100,8 +100,6 @@ namespace Microsoft.Office.Interop.Excel
 
         public Range Rows => new Range(rows, columns, row, column, rows.Count);
 
-        public Range Columns => new Range(rows, columns, row, column, columns);
-
         // 1-based: [1, 1] is the range's top-left cell.
         public Range this[int RowIndex, int ColumnIndex] => new Range(rows, columns, row + RowIndex - 1, column + ColumnIndex - 1, 1);
 
